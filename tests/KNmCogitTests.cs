@@ -64,7 +64,7 @@ public class KNmCogitTests : IDisposable
     {
         DataSet data = new DataSet();
         data.ReadXml(new StringReader((string)packet));
-        return data.Tables.Count == 0 ? new DataTable() : data.Tables[0];
+        return data.Tables[0];
     }
 
     [Fact]
@@ -128,7 +128,7 @@ public class KNmCogitTests : IDisposable
         Login();
         MakeTable();
         Assert.Equal("dos", cogit.AS_DataRequest(table, new object[] { "SELECT name FROM " + table + " WHERE id = ?", 2L }));
-        Assert.Contains(table, Packet(cogit.AS_GetProviderNames()).Select("name = '" + table + "'")[0]["name"].ToString());
+        Assert.Single(Packet(cogit.AS_GetProviderNames()).Select("name = '" + table + "'"));
         object owner = null;
         DataTable columns = Packet(cogit.AS_GetParams(table, ref owner));
         Assert.Equal(new[] { "id", "name" }, new[] { columns.Rows[0]["name"], columns.Rows[1]["name"] });

@@ -85,20 +85,21 @@ namespace AppServer
             string errors = null;
             ErrorCount = 0;
             foreach (DataTable table in delta.Tables)
+            {
+                string[] columns = table.Columns.Cast<DataColumn>().Select(c => Table(c.ColumnName)).ToArray();
+                string insert = "INSERT INTO " + Table(ProviderName) + " (" + string.Join(", ", columns) + ") VALUES ("
+                    + string.Join(", ", columns.Select(c => "?")) + ")";
                 foreach (DataRow row in table.Rows)
-                {
-                    string[] columns = table.Columns.Cast<DataColumn>().Select(c => Table(c.ColumnName)).ToArray();
                     try
                     {
-                        Sql("INSERT INTO " + Table(ProviderName) + " (" + string.Join(", ", columns) + ") VALUES ("
-                            + string.Join(", ", columns.Select(c => "?")) + ")", row.ItemArray, c => c.ExecuteNonQuery());
+                        Sql(insert, row.ItemArray, c => c.ExecuteNonQuery());
                     }
                     catch (FaultException ex)
                     {
                         ErrorCount++;
                         errors += ex.Message + Environment.NewLine;
                     }
-                }
+            }
             return errors;
         }
 

@@ -73,6 +73,11 @@ namespace AppServer
             return table;
         }
 
+        static string Packet(string sql, object[] values)
+        {
+            return Sql(sql, values, c => Rows(c, -1)).DataSet.GetXml();
+        }
+
         static string Table(string name)
         {
             return "\"" + name.Replace("\"", "\"\"") + "\"";
@@ -119,17 +124,17 @@ namespace AppServer
 
         public object AS_GetProviderNames()
         {
-            return Sql("SELECT name FROM sqlite_master WHERE type = 'table'", null, c => Rows(c, -1)).DataSet.GetXml();
+            return Packet("SELECT name FROM sqlite_master WHERE type = 'table'", null);
         }
 
         public object AS_GetParams(string ProviderName, ref object OwnerData)
         {
-            return Sql("PRAGMA table_info(" + Table(ProviderName) + ")", null, c => Rows(c, -1)).DataSet.GetXml();
+            return Packet("PRAGMA table_info(" + Table(ProviderName) + ")", null);
         }
 
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
         {
-            return Sql("SELECT * FROM " + Table(ProviderName) + " WHERE rowid = ?", new[] { Row }, c => Rows(c, -1)).DataSet.GetXml();
+            return Packet("SELECT * FROM " + Table(ProviderName) + " WHERE rowid = ?", new[] { Row });
         }
 
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)

@@ -13,9 +13,9 @@ using KactusDiscovery;
 namespace KNmCogitBD
 {
     /// <summary>
-    /// COM-visible wrapper that forwards each call to a WCF channel. Transport failures are retried
-    /// once after rebuilding the channel and logging in again, and every failure reaches the COM
-    /// caller as a COMException.
+    /// COM-visible wrapper that forwards each call to a WCF channel. Some transport failures are
+    /// retried once after rebuilding the channel and logging in again, and every failure reaches the
+    /// COM caller as a COMException.
     /// </summary>
     [Guid("33E436CB-7307-42FD-8A92-C7668E0A472F")]
     [ProgId("KNmCogitBD.KNmCogit")]
@@ -61,13 +61,15 @@ namespace KNmCogitBD
                 throw new COMException(g_Txterror);
         }
         /// <summary>
-        /// Replaces com without closing the previous channel, so only the latest channel is reached
-        /// by Dispose.
+        /// Replaces com, aborting the previous channel, which may already be broken, so Dispose
+        /// reaches the only channel left.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IAppServerService>(valueA, valueB).Channel;
         }
         private void OnChannelFaulted(Object sender, EventArgs e)
@@ -76,8 +78,9 @@ namespace KNmCogitBD
 
         #region IAppServer Members
         /// <summary>
-        /// On a communication error or timeout, this reconnects and retries exactly once. An
-        /// exception from the retry is not caught here and reaches COM unwrapped.
+        /// On a communication error, this reconnects and retries exactly once. An exception from the
+        /// retry is not caught here and reaches COM unwrapped. A timeout is not retried, because the
+        /// server may already have applied the delta.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -106,14 +109,9 @@ namespace KNmCogitBD
                 else
                     return result;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                this.InicializaServer();
-                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result == null)
-                    return System.DBNull.Value;
-                else
-                    return result;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -304,7 +302,7 @@ namespace KNmCogitBD
             }
             catch (CommunicationException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (TimeoutException ex)
             {
@@ -534,8 +532,9 @@ namespace KNmCogitBD
         }
 
         /// <summary>
-        /// Retried once after reconnecting on a communication error or timeout. pDataIN must still
-        /// be an object[] for the repeated cast.
+        /// Retried once after reconnecting on a communication error. pDataIN must still be an
+        /// object[] for the repeated cast. A timeout is not retried, because the server may already
+        /// have run the statement.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -561,15 +560,9 @@ namespace KNmCogitBD
                 pDataOUT = pData;
                 return resul;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                this.InicializaServer();
-
-                object[] par = (object[])pDataIN;
-                object[] pData;
-                int resul = com.EjecutarSQL(par, out pData, out pStError);
-                pDataOUT = pData;
-                return resul;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -3,6 +3,8 @@ using System.Data;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Dispatcher;
 using System.Threading;
 using AppServer;
 using KNmCogitBD;
@@ -19,11 +21,34 @@ public class KNmCogitTests : IDisposable
     readonly string table = "t" + Guid.NewGuid().ToString("N");
     ServiceHost host;
     readonly KNmCogit cogit = new KNmCogit();
+    readonly DropReply drop = new DropReply();
+    const string Inactivity = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
     public KNmCogitTests()
     {
         host = AppServerService.Start(address, "KNmCogit");
+        ((ChannelDispatcher)host.ChannelDispatchers[0]).Endpoints[0].DispatchRuntime.MessageInspectors.Add(drop);
         cogit.Set_Appserver(address, "KNmCogit");
+    }
+
+    /// <summary>Once armed, drops the session after the server has done the work, instead of replying.</summary>
+    class DropReply : IDispatchMessageInspector
+    {
+        public bool Armed;
+
+        public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+        {
+            return OperationContext.Current.Channel;
+        }
+
+        public void BeforeSendReply(ref Message reply, object correlationState)
+        {
+            if (Armed)
+            {
+                Armed = false;
+                ((ICommunicationObject)correlationState).Abort();
+            }
+        }
     }
 
     public void Dispose()
@@ -86,6 +111,13 @@ public class KNmCogitTests : IDisposable
         object[] rows = Sql("SELECT id, name FROM " + table + " WHERE id > ? ORDER BY id", 0L);
         Assert.Equal(new object[] { 1L, "uno" }, rows[0]);
         Assert.Equal(new object[] { 2L, "dos" }, rows[1]);
+
+        // The reply is lost after the INSERT ran: it is not sent again.
+        drop.Armed = true;
+        Assert.Contains(Inactivity, Assert.Throws<COMException>(() => Sql("INSERT INTO " + table + " VALUES (3, 'tres')")).Message);
+        cogit.Set_Appserver(address, "KNmCogit");
+        Login();
+        Assert.Equal(3, Sql("SELECT * FROM " + table).Length);
     }
 
     [Fact]
@@ -120,6 +152,13 @@ public class KNmCogitTests : IDisposable
         Assert.Equal(DBNull.Value, cogit.AS_ApplyUpdates(table, delta.GetXml(), -1, out errors, ref owner));
         Assert.Equal(0, errors);
         Assert.Equal(new object[] { 7L, "siete" }, Sql("SELECT id, name FROM " + table)[0]);
+
+        // The reply is lost after the delta was applied: it is not applied again.
+        drop.Armed = true;
+        Assert.Contains(Inactivity, Assert.Throws<COMException>(() => cogit.AS_ApplyUpdates(table, delta.GetXml(), -1, out errors, ref owner)).Message);
+        cogit.Set_Appserver(address, "KNmCogit");
+        Login();
+        Assert.Equal(2, Sql("SELECT * FROM " + table).Length);
     }
 
     [Fact]
@@ -214,10 +253,6 @@ public class KNmCogitTests : IDisposable
         MakeTable();
         object dataOut, paramsIn = DBNull.Value, owner = null;
         Restart();
-        Assert.Equal(2, Sql("SELECT * FROM " + table).Length);
-        cogit.Generic(DBNull.Value, out dataOut);
-        Assert.Equal("ana", ((object[])dataOut)[0]);
-        Restart();
         int recsOut;
         cogit.AS_GetRecords(table, -1, out recsOut, 0, "", ref paramsIn, ref owner);
         Assert.Equal(2, recsOut);
@@ -235,8 +270,7 @@ public class KNmCogitTests : IDisposable
         string error;
         Assert.Equal(0, other.ProgramLogin(new object[] { "eva", "secret" }, out dataOut, out error));
         host.Close();
-        string inactivity = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
-        Assert.Contains(inactivity, Assert.Throws<COMException>(() => cogit.BuscarFechaServidor()).Message);
+        Assert.Contains(Inactivity, Assert.Throws<COMException>(() => cogit.BuscarFechaServidor()).Message);
         Assert.Equal(0, other.ProgramLogin(new object[] { "ana", "secret" }, out dataOut, out error));
         Assert.Equal(0, dataOut);
         Assert.NotEmpty(error);

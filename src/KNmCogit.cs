@@ -37,11 +37,11 @@ namespace KNmCogitBD
         object g_data_out;
         string g_Txterror;
         /// <summary>
-        /// g_valueA and g_valueB are kept so InicializaServer can rebuild the channel with the same
-        /// arguments.
+        /// The server's address and the service's name, kept so InicializaServer can rebuild the
+        /// channel with the same arguments.
         /// </summary>
-        string g_valueA;
-        string g_valueB;
+        string g_address;
+        string g_serviceName;
 
         public KNmCogit()
         {
@@ -56,7 +56,7 @@ namespace KNmCogitBD
         private void InicializaServer()
         {
             // Must come first: ProgramLogin calls through com, which has to be the new channel.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_address, g_serviceName);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new COMException(g_Txterror);
         }
@@ -64,13 +64,13 @@ namespace KNmCogitBD
         /// Replaces com, aborting the previous channel, which may already be broken, so Dispose
         /// reaches the only channel left.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string address, string serviceName)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_address = address;
+            g_serviceName = serviceName;
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<IAppServerService>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IAppServerService>(address, serviceName).Channel;
         }
         private void OnChannelFaulted(Object sender, EventArgs e)
         {

@@ -326,12 +326,11 @@ namespace KNmCogitBD
             try
             {
                 g_data_in = p_data_in;
-                // A p_data_in that is not an object[] fails here and comes back as COMException
-                // with the cast message.
-                object[] pDataIn = (object[])p_data_in;
                 object[] pDataOut;
 
-                int resul = com.ProgramLogin(pDataIn, out pDataOut, out p_txtError);
+                // A p_data_in that is not an object[] fails here and comes back as COMException
+                // with the cast message.
+                int resul = com.ProgramLogin((object[])p_data_in, out pDataOut, out p_txtError);
 
                 p_data_out = pDataOut;
                 return resul;
@@ -456,9 +455,8 @@ namespace KNmCogitBD
         {
             try
             {
-                object[] ArrPrograma = (object[])pArrPrograma;
                 object[] poDataOut;
-                com.BuscarPathProgramaArreglo(ArrPrograma, pStParams, pStTipUsua, pStCodUsua, out poDataOut);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out poDataOut);
                 pDataOUT = poDataOut;
 
             }
@@ -484,9 +482,7 @@ namespace KNmCogitBD
         {
             try
             {
-                object[] par = (object[])pDataIN;
-                int resul = com.GenerarRMT(par);
-                return resul;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -510,8 +506,7 @@ namespace KNmCogitBD
         {
             try
             {
-                object[] par = (object[])pDataIN;
-                com.AsignaEmpresa(par);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -540,9 +535,8 @@ namespace KNmCogitBD
         {
             try
             {
-                object[] par = (object[])pDataIN;
                 object[] pData;
-                int resul = com.EjecutarSQL(par, out pData, out pStError);
+                int resul = com.EjecutarSQL((object[])pDataIN, out pData, out pStError);
                 pDataOUT = pData;
                 return resul;
             }
@@ -554,9 +548,8 @@ namespace KNmCogitBD
             {
                 this.InicializaServer();
 
-                object[] par = (object[])pDataIN;
                 object[] pData;
-                int resul = com.EjecutarSQL(par, out pData, out pStError);
+                int resul = com.EjecutarSQL((object[])pDataIN, out pData, out pStError);
                 pDataOUT = pData;
                 return resul;
             }

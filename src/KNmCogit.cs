@@ -134,7 +134,7 @@ namespace KNmCogitBD
                 Params = "";
 
             object[] par;
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
                 par = (object[])Params;
             else
             {

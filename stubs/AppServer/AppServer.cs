@@ -78,7 +78,7 @@ namespace AppServer
             return Sql(sql, values, c => Rows(c, -1)).DataSet.GetXml();
         }
 
-        static string Table(string name)
+        static string Quoted(string name)
         {
             return "\"" + name.Replace("\"", "\"\"") + "\"";
         }
@@ -91,8 +91,8 @@ namespace AppServer
             ErrorCount = 0;
             foreach (DataTable table in delta.Tables)
             {
-                string[] columns = table.Columns.Cast<DataColumn>().Select(c => Table(c.ColumnName)).ToArray();
-                string insert = "INSERT INTO " + Table(ProviderName) + " (" + string.Join(", ", columns) + ") VALUES ("
+                string[] columns = table.Columns.Cast<DataColumn>().Select(c => Quoted(c.ColumnName)).ToArray();
+                string insert = "INSERT INTO " + Quoted(ProviderName) + " (" + string.Join(", ", columns) + ") VALUES ("
                     + string.Join(", ", columns.Select(c => "?")) + ")";
                 foreach (DataRow row in table.Rows)
                     try
@@ -111,7 +111,7 @@ namespace AppServer
         public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData)
         {
             object[] values = Params.Length == 1 && "".Equals(Params[0]) ? null : Params;
-            DataTable rows = Sql(CommandText == "" ? "SELECT * FROM " + Table(ProviderName) : CommandText, values, c => Rows(c, Count));
+            DataTable rows = Sql(CommandText == "" ? "SELECT * FROM " + Quoted(ProviderName) : CommandText, values, c => Rows(c, Count));
             RecsOut = rows.Rows.Count;
             return rows.DataSet.GetXml();
         }
@@ -129,12 +129,12 @@ namespace AppServer
 
         public object AS_GetParams(string ProviderName, ref object OwnerData)
         {
-            return Packet("PRAGMA table_info(" + Table(ProviderName) + ")", null);
+            return Packet("PRAGMA table_info(" + Quoted(ProviderName) + ")", null);
         }
 
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
         {
-            return Packet("SELECT * FROM " + Table(ProviderName) + " WHERE rowid = ?", new[] { Row });
+            return Packet("SELECT * FROM " + Quoted(ProviderName) + " WHERE rowid = ?", new[] { Row });
         }
 
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
